@@ -1,0 +1,94 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using LibEncoding = System.Text.Encoding;
+
+namespace LordeVik {
+    /// <summary>
+    /// Every result type is sealed and has internal setters, so only this assembly fills these
+    /// objects and callers see read-only values. Unset properties stay at their defaults: null
+    /// strings, zero ints, false flags.
+    /// </summary>
+    public sealed class QPVersionInfo {
+        public string Version { get; internal set; }
+        public string UpdateAddress { get; internal set; }
+        public string UpdateContent { get; internal set; }
+        public bool ForceUpdate { get; internal set; }
+        public bool SoftStop { get; internal set; }
+    }
+
+    public sealed class QPKeyInfo {
+        public QPKeyStatus Status { get; internal set; }
+        public string StatusText { get; internal set; }
+        /// <summary>
+        /// Times are kept as strings, so nothing here parses them or applies a time zone.
+        /// </summary>
+        public string ExpireTime { get; internal set; }
+        public string SurplusTime { get; internal set; }
+        public int KeyTime { get; internal set; }
+        public QPTimeUnit TimeType { get; internal set; }
+        public string TimeTypeText { get; internal set; }
+    }
+
+    public sealed class QPUserInfo {
+        public QPUserStatus Status { get; internal set; }
+        public string StatusText { get; internal set; }
+        public string ExpireTime { get; internal set; }
+        public string SurplusTime { get; internal set; }
+    }
+
+    public sealed class QPUnbindResult {
+        public int UnbindSubTime { get; internal set; }
+        public int SurplusUnbindNumber { get; internal set; }
+        public string OldExpTime { get; internal set; }
+        public string NewExpTime { get; internal set; }
+        public string OldSurplusTime { get; internal set; }
+        public string NewSurplusTime { get; internal set; }
+    }
+
+    public sealed class QPHeartbeatConfig {
+        public bool Start { get; internal set; }
+        public bool AutoExit { get; internal set; }
+        /// <summary>
+        /// No range is enforced on IntervalMs, so zero or negative values pass through unchanged.
+        /// </summary>
+        public int IntervalMs { get; internal set; }
+    }
+
+    public sealed class QPLoginData {
+        public string ExpireTime { get; internal set; }
+        public int LoginCount { get; internal set; }
+        public int SurplusSeconds { get; internal set; }
+        public string SurplusText { get; internal set; }
+        public int Points { get; internal set; }
+        public string AttachData { get; internal set; }
+        public string Rule { get; internal set; }
+        public string BindData { get; internal set; }
+    }
+
+    public sealed class QPCloudCalcResult {
+        /// <summary>
+        /// Nothing here links IsString to whether Text or Bytes is set, so callers should check
+        /// both for null.
+        /// </summary>
+        public bool IsString { get; internal set; }
+        public string Text { get; internal set; }
+        public byte[] Bytes { get; internal set; }
+    }
+
+    public sealed class QPAgentInfo {
+        public int Balance { get; internal set; }
+        public string Discount { get; internal set; }
+        public string CardTypes { get; internal set; }
+    }
+
+    public sealed class QPAgentChildDetail {
+        public string User { get; internal set; }
+        public string Pass { get; internal set; }
+        public string CardMakingType { get; internal set; }
+        public string OffspringBalance { get; internal set; }
+        public string BargainRates { get; internal set; }
+        public string Remark { get; internal set; }
+        public string QQ { get; internal set; }
+    }
+}
