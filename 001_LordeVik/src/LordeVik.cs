@@ -91,4 +91,46 @@ namespace LordeVik {
         public string Remark { get; internal set; }
         public string QQ { get; internal set; }
     }
+
+    public sealed class QPUpdateLinkInfo {
+        public string Raw { get; internal set; }
+        public bool LineLink { get; internal set; }
+        public string DownRun { get; internal set; }
+        public string RunArg { get; internal set; }
+        public string Decompression { get; internal set; }
+    }
+
+    public sealed class QPOnlineInfo {
+        public string Uptime { get; internal set; }
+        public string OnlineTime { get; internal set; }
+        public string MachineCode { get; internal set; }
+        public string Ip { get; internal set; }
+        public string Token { get; internal set; }
+        public string ComputerName { get; internal set; }
+        public string SystemVersion { get; internal set; }
+        public string HeartbeatRemark { get; internal set; }
+    }
+
+    public sealed class QPLoadOptions {
+        /// <summary>
+        /// Full path of the native library; null loads the default file beside the program.
+        /// </summary>
+        public string LibraryPath { get; set; }
+    }
+
+    /// <summary>
+    /// Native code passes a 1024-byte buffer that receives the zero-terminated GBK machine code.
+    /// </summary>
+    public delegate void QPMachineCodeCallback(IntPtr pMem);
+
+    public enum QPInitDataIndex { Ip = 0, Port = 1, Soft = 2, Version = 3 }
+    public enum QPLoginDataCode { ExpireTime = 1, LoginCount = 2, SurplusSeconds = 3, Points = 4, AttachData = 5, Rule = 6, BindData = 7 }
+    public enum QPCloudMode { StringAfterLogin, StringBeforeLogin, BytesAfterLogin, BytesBeforeLogin }
+    public enum QPUserStatus { Normal = 0, Banned = 1 }
+    public enum QPKeyStatus { Normal = 0, Banned = 1 }
+    public enum QPTimeUnit { Minute, Hour, Day, Week, Month, Year }
+    public enum QPKeyOper { Ban, Unban }
+    public enum QPRestrictType { Machine, Ip }
+    public enum QPMarkType { Key, User }
+    public enum QPDeductResult { Failed = 0, Success = 1, NotEnough = 2 }
 }

@@ -12,11 +12,11 @@ namespace LordeVik.WinForms
         public bool Password { get; }
         public string Default { get; }
 
-        public InputField(string label, bool password = false, string def = "")
+        public InputField(string label, bool password = false, string text = "")
         {
             Label = label;
             Password = password;
-            Default = def ?? "";
+            Default = text ?? "";
         }
     }
 

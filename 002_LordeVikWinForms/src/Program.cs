@@ -47,7 +47,9 @@ namespace LordeVik.WinForms
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Any failure is ignored so startup continues with the default DPI behaviour.
+#if NETCOREAPP3_0_OR_GREATER
             try { Application.SetHighDpiMode(HighDpiMode.SystemAware); } catch { }
+#endif
 
             QPLoginConfig cfg = CreateConfig();
             // The flag is matched case-sensitively and before the mode is lowercased; the
