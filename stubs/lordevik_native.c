@@ -128,7 +128,6 @@ char *QPGetMachineCode(void)
     char buf[1024] = { 0 };
     if (g_machine_cb) {
         g_machine_cb(buf);
-        buf[sizeof buf - 1] = 0;
         return dup_str(buf);
     }
     FILE *f = fopen("/etc/machine-id", "r");
