@@ -4,9 +4,9 @@ using System.Threading;
 namespace LordeVik
 {
     /// <summary>
-    /// Background heartbeat started by QP.StartHeartbeat. Every IntervalMs it runs the local
-    /// expiry check and, when the config's Start is on, sends a heartbeat. The first failed beat
-    /// ends the loop and reports the session as offline.
+    /// Background heartbeat started by QP.StartHeartbeat. Every IntervalMs (1000 ms when it is not
+    /// above zero) it runs the local expiry check and, when the config's Start is on, sends a
+    /// heartbeat. The first failed beat ends the loop and reports the session as offline.
     /// </summary>
     public sealed class QPHeartbeatRunner
     {
@@ -42,7 +42,7 @@ namespace LordeVik
 
         private void Loop()
         {
-            while (!_stop.WaitOne(_cfg.IntervalMs))
+            while (!_stop.WaitOne(_cfg.IntervalMs > 0 ? _cfg.IntervalMs : 1000))
             {
                 bool ok;
                 try

@@ -137,6 +137,13 @@ namespace LordeVik.Tests
             Assert.Equal(1, offline);
             Assert.False(runner.IsRunning);
             Assert.Equal(0, runner.Ticks);
+
+            // A zero interval waits the default second instead of beating in a tight loop.
+            var zero = new QPHeartbeatRunner(new QPHeartbeatConfig { IntervalMs = 0 }, null);
+            zero.Start();
+            Thread.Sleep(500);
+            zero.Stop();
+            Assert.Equal(0, zero.Ticks);
         }
 
         [Fact]
