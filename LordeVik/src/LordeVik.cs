@@ -1,7 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
-using LibEncoding = System.Text.Encoding;
 
 namespace LordeVik {
     /// <summary>
