@@ -248,7 +248,7 @@ namespace LordeVik
             QPNative.EnsureLoaded();
             // Index 3 holds the remaining seconds and is read as an integer, not decoded as a
             // string.
-            return QPNative.QPToInt(QPNative.QPGetLoginData(3));
+            return QPNative.QPToInt(QPNative.QPGetLoginData((int)QPLoginDataCode.SurplusSeconds));
         }
 
         public static QPLoginData GetLoginData()
@@ -257,18 +257,17 @@ namespace LordeVik
             // Index 3 is converted straight to an integer by QPToInt. The other indexes are
             // decoded as strings and released. Numeric fields that are blank or fail to parse
             // become 0.
-            var p3 = QPNative.QPGetLoginData(3);
-            int sec = QPNative.QPToInt(p3);
+            int sec = QPNative.QPToInt(QPNative.QPGetLoginData((int)QPLoginDataCode.SurplusSeconds));
             return new QPLoginData
             {
-                ExpireTime = QPNative.DecFree(QPNative.QPGetLoginData(1)),
-                LoginCount = ParseIntSafe(QPNative.DecFree(QPNative.QPGetLoginData(2))),
+                ExpireTime = QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.ExpireTime)),
+                LoginCount = ParseIntSafe(QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.LoginCount))),
                 SurplusSeconds = sec,
                 SurplusText = SecToDay(sec),
-                Points = ParseIntSafe(QPNative.DecFree(QPNative.QPGetLoginData(4))),
-                AttachData = QPNative.DecFree(QPNative.QPGetLoginData(5)),
-                Rule = QPNative.DecFree(QPNative.QPGetLoginData(6)),
-                BindData = QPNative.DecFree(QPNative.QPGetLoginData(7)),
+                Points = ParseIntSafe(QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.Points))),
+                AttachData = QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.AttachData)),
+                Rule = QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.Rule)),
+                BindData = QPNative.DecFree(QPNative.QPGetLoginData((int)QPLoginDataCode.BindData)),
             };
         }
 
@@ -544,8 +543,7 @@ namespace LordeVik
             get
             {
                 QPNative.EnsureLoaded();
-                var p = QPNative.QPGetLastErrorString();
-                return QPNative.DecFree(p);
+                return QPNative.DecFree(QPNative.QPGetLastErrorString());
             }
         }
 
@@ -615,7 +613,7 @@ namespace LordeVik
                 QPNative.EnsureLoaded();
                 // Reads the port from the pointer value the same way GetInitData does for the port
                 // index.
-                return (ushort)QPNative.QPGetInitData(1).ToInt64();
+                return (ushort)QPNative.QPGetInitData((int)QPInitDataIndex.Port).ToInt64();
             }
         }
         public static string InitSoft => GetInitData(QPInitDataIndex.Soft);
