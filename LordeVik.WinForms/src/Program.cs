@@ -100,13 +100,13 @@ namespace LordeVik.WinForms
                 ClientSize = new System.Drawing.Size(300, 150),
             };
             string sel = null;
-            var b1 = new Button { Text = "卡密登录", Left = 28, Top = 34, Width = 112, Height = 72,
+            var btnKey = new Button { Text = "卡密登录", Left = 28, Top = 34, Width = 112, Height = 72,
                 Font = new System.Drawing.Font("Microsoft YaHei UI", 10f) };
-            b1.Click += (s, e) => { sel = "key"; f.DialogResult = DialogResult.OK; };
-            var b2 = new Button { Text = "用户登录", Left = 160, Top = 34, Width = 112, Height = 72,
+            btnKey.Click += (s, e) => { sel = "key"; f.DialogResult = DialogResult.OK; };
+            var btnUser = new Button { Text = "用户登录", Left = 160, Top = 34, Width = 112, Height = 72,
                 Font = new System.Drawing.Font("Microsoft YaHei UI", 10f) };
-            b2.Click += (s, e) => { sel = "user"; f.DialogResult = DialogResult.OK; };
-            f.Controls.Add(b1); f.Controls.Add(b2);
+            btnUser.Click += (s, e) => { sel = "user"; f.DialogResult = DialogResult.OK; };
+            f.Controls.Add(btnKey); f.Controls.Add(btnUser);
             f.ShowDialog();
             return sel;
         }

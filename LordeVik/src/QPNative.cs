@@ -17,7 +17,7 @@ namespace LordeVik.Native
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB2(byte[] a, byte[] b);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB3(byte[] a, byte[] b, byte[] c);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB9(byte[] a, byte[] b, byte[] c, byte[] d, byte[] e, byte[] f, byte[] g, byte[] h, byte[] i);
-        [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB2Int2B2(byte[] a, byte[] b, int c, byte[] d, byte[] e);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB2IntB2(byte[] a, byte[] b, int c, byte[] d, byte[] e);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnP(out IntPtr p);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnBP(byte[] a, out IntPtr p);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)] internal delegate bool FnB2P(byte[] a, byte[] b, out IntPtr p);
@@ -68,7 +68,7 @@ namespace LordeVik.Native
         internal static FnB9P QPAgentSetChildinfo;
         internal static FnB3P QPAgentDelete;
         internal static FnB7IntP QPAgentQuerySalesVolume;
-        internal static FnB2Int2B2 QPAgentBlacklist;
+        internal static FnB2IntB2 QPAgentBlacklist;
         internal static FnB2 QPKeyLogin, QPUserPay, CmpTime;
         internal static FnB3 QPUserLogin, QPUserSetPass;
         internal static FnKeyInfo QPQueryKeyInfo;
