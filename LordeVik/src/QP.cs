@@ -17,11 +17,11 @@ namespace LordeVik
         {
             QPNative.EnsureLoaded();
             info = null;
-            if (!QPNative.QPAgentReadInfo(QPNative.Enc(user), QPNative.Enc(pass), out var balance, out var p1, out var p2))
+            if (!QPNative.QPAgentReadInfo(QPNative.Enc(user), QPNative.Enc(pass), out var balance, out var pDiscount, out var pCardTypes))
                 return false;
             // Both strings are decoded only after the call succeeds. On failure no native pointer
             // is read.
-            info = new QPAgentInfo { Balance = balance, Discount = QPNative.DecFree(p1), CardTypes = QPNative.DecFree(p2) };
+            info = new QPAgentInfo { Balance = balance, Discount = QPNative.DecFree(pDiscount), CardTypes = QPNative.DecFree(pCardTypes) };
             return true;
         }
 
@@ -105,17 +105,17 @@ namespace LordeVik
             QPNative.EnsureLoaded();
             detail = null;
             if (!QPNative.QPAgentDetailInfo(QPNative.Enc(user), QPNative.Enc(pass),
-                    out var p1, out var p2, out var p3, out var p4, out var p5, out var p6, out var p7))
+                    out var pUser, out var pPass, out var pCardMakingType, out var pOffspringBalance, out var pBargainRates, out var pRemark, out var pQQ))
                 return false;
             detail = new QPAgentChildDetail
             {
-                User = QPNative.DecFree(p1),
-                Pass = QPNative.DecFree(p2),
-                CardMakingType = QPNative.DecFree(p3),
-                OffspringBalance = QPNative.DecFree(p4),
-                BargainRates = QPNative.DecFree(p5),
-                Remark = QPNative.DecFree(p6),
-                QQ = QPNative.DecFree(p7),
+                User = QPNative.DecFree(pUser),
+                Pass = QPNative.DecFree(pPass),
+                CardMakingType = QPNative.DecFree(pCardMakingType),
+                OffspringBalance = QPNative.DecFree(pOffspringBalance),
+                BargainRates = QPNative.DecFree(pBargainRates),
+                Remark = QPNative.DecFree(pRemark),
+                QQ = QPNative.DecFree(pQQ),
             };
             return true;
         }
